@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Data;
-using Sql;
+using static Sql;
 using DataModel;
 using System.Drawing;
 using Utils.Dialog;

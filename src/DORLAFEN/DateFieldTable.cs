@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
-using Utils;
-using Utils.Dialog;
+using global::Utils;
+using global::Utils.Dialog;
 
 public class DateFieldTable {
     public event UpdatedEventType Updated = null;

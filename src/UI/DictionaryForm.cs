@@ -99,7 +99,7 @@ namespace UI
             {
                 try
                 {
-                    var cmd = DB.QueryCommand(LoadQuery(Format), conn_);
+                    var cmd = DB.QueryCommand(LoadQuery(Format), conn_, null);
                     var r = cmd.ExecuteReader();
                     // Columns must exist before rows are added, so the schema comes from this same
                     // reader before the first Read.

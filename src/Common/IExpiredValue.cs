@@ -1,0 +1,7 @@
+namespace Common
+{
+    public interface IExpiredValue
+    {
+        object getValue(string member);
+    }
+}

@@ -1,0 +1,6 @@
+namespace DORLAFEN
+{
+    public class HistoryRecord : Common.HistoryRecord
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Utils
+{
+    public interface IRecord
+    {
+        object get(string member);
+    }
+}
