@@ -222,9 +222,9 @@ namespace DORLAFEN
             }
             foreach (RowLayoutFormat row in rows_)
             {
-                if (row.ColumnCount < maxcols)
+                if (row.ColumnCount < maxcols && row.Cells.Count > 0)
                 {
-                    row.Cells[row.ColumnCount - 1].ColSpan = maxcols - row.ColumnCount + 1;
+                    row.Cells[row.Cells.Count - 1].ColSpan += maxcols - row.ColumnCount;
                 }
             }
         }
