@@ -23,12 +23,15 @@ namespace UI
 
         public override void InitializeEditingControl(int rowIndex, object initialFormattedValue, DataGridViewCellStyle dataGridViewCellStyle)
         {
-            base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
+            // Mono's DataGridViewTextBoxCell puts its own TextBox in as the editing control, so
+            // there the text box cell's setup is left out.
+            if (Type.GetType("Mono.Runtime") == null)
+                base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
             DataGridViewMaskedTextBoxControl control = DataGridView.EditingControl as DataGridViewMaskedTextBoxControl;
             if (control != null)
             {
-                control.Mask = Mask;
-                control.Text = initialFormattedValue as string;
+                if (control.Mask != Mask) control.Mask = Mask;
+                control.Text = Convert.ToString(initialFormattedValue);
             }
         }
 

@@ -46,7 +46,8 @@ namespace UI
             // Dereferences dataGridView, so EditingControlDataGridView must be set before this is
             // called.
             DataGridViewMaskedTextBoxCell cell = this.dataGridView.CurrentCell as DataGridViewMaskedTextBoxCell;
-            if (cell != null)
+            // Mono's MaskedTextBox clears its text whenever Mask is set, even to the same mask.
+            if (cell != null && this.Mask != cell.Mask)
             {
                 this.Mask = cell.Mask;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
@@ -77,6 +78,52 @@ namespace Program.Tests
         public static Timer AnswerMessageBox(DialogResult result)
         {
             return Answer(f => f.GetType().Name.Contains("MessageBox"), f => f.DialogResult = result);
+        }
+
+        /// <summary>
+        /// Starts xdotool on the form's window, e.g. "type abc" or "key Return"; a Drive script
+        /// yields the process to wait for it.
+        /// </summary>
+        public static System.Diagnostics.Process Xdo(Form form, string args)
+        {
+            return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool",
+                "search --name \"^" + form.Text + "$\" windowfocus --sync %1 " + args) { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// Shows the form modally, so keys reach it as in a running program, and steps through the
+        /// script from a timer: a yielded Process is waited for, a yielded int is a pause in ms.
+        /// The form closes when the script ends or throws; a throw is raised again here.
+        /// </summary>
+        public static void Drive(Form form, Func<IEnumerator<object>> script)
+        {
+            Exception error = null;
+            IEnumerator<object> steps = null;
+            System.Diagnostics.Process waiting = null;
+            DateTime until = DateTime.MinValue;
+            bool busy = false;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                if (busy || (waiting != null && !waiting.HasExited) || DateTime.Now < until) return;
+                busy = true;
+                try
+                {
+                    if (steps == null) steps = script();
+                    if (steps.MoveNext())
+                    {
+                        waiting = steps.Current as System.Diagnostics.Process;
+                        until = DateTime.Now.AddMilliseconds(steps.Current is int ? (int)steps.Current : 150);
+                    }
+                    else { timer.Stop(); form.Close(); }
+                }
+                catch (Exception ex) { error = ex; timer.Stop(); form.Close(); }
+                busy = false;
+            };
+            form.Shown += (s, e) => timer.Start();
+            form.ShowDialog();
+            timer.Stop();
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         public static void Pump(int ms = 200)
