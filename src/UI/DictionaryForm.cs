@@ -120,7 +120,7 @@ namespace UI
                             {
                                 // SHA256 fields get their text colour set to the background so
                                 // that stored hashes are not visible in the grid.
-                                gvTable.Rows[row].Cells[i].Style.ForeColor = gvTable.Rows[row].Cells[i].Style.BackColor;
+                                gvTable.Rows[row].Cells[i].Style.ForeColor = gvTable.Rows[row].Cells[i].InheritedStyle.BackColor;
                             }
                             gvTable.Rows[row].Cells[i].Value = r[gvTable.Columns[i].Name];
                         }

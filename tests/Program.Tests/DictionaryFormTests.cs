@@ -49,6 +49,8 @@ namespace Program.Tests
             Assert.False(grid.Columns["secret"].Visible);
             Assert.Equal("2", grid.Rows[1].HeaderCell.Value);
             Assert.Equal("blue", grid.Rows[1].Cells["name"].Value);
+            var hash = grid.Rows[1].Cells["pass"];
+            Assert.Equal(hash.InheritedStyle.BackColor, hash.Style.ForeColor);
 
             foreach (var s in Keys(0, "name", "type green", "key Return")) yield return s;
             Assert.Equal("green", Scalar("select name from colors where id = 1"));
