@@ -92,7 +92,8 @@ namespace Program.Tests
 
         /// <summary>
         /// Shows the form modally, so keys reach it as in a running program, and steps through the
-        /// script from a timer: a yielded Process is waited for, a yielded int is a pause in ms.
+        /// script from a timer: a yielded Process is waited for, a yielded int is a pause in ms, and
+        /// an open dialog is waited for.
         /// The form closes when the script ends or throws; a throw is raised again here.
         /// </summary>
         public static void Drive(Form form, Func<IEnumerator<object>> script)
@@ -106,6 +107,8 @@ namespace Program.Tests
             timer.Tick += (s, e) =>
             {
                 if (busy || (waiting != null && !waiting.HasExited) || DateTime.Now < until) return;
+                // a dialog the script opened is answered before the script goes on
+                if (Application.OpenForms.Cast<Form>().Any(f => f != form && f.Visible && f.Modal)) return;
                 busy = true;
                 try
                 {
