@@ -126,6 +126,14 @@ namespace Program.Tests
             Assert.Equal(new DateTime(2024, 3, 7), Scalar("select made from dparts where name = 'a'"));
             Assert.Equal(1u, Scalar("select qty from dparts where name = 'e'"));
 
+            var insert = DB.InsertCommand(conn, null, "dparts", Record.Create("id", 0u, "name", "g", "qty", 4u, "made", new DateTime(2024, 3, 7, 14, 5, 9)), "id");
+            long id = 0;
+            Assert.True(DB.InsertRow(insert, ref id, ref err), err);
+            var back = new DPart.List_t();
+            Assert.True(DPart.LoadList(DB.Select("select * from dparts where id = " + id, conn), back));
+            Assert.Equal(4u, back.Single()["qty"]);
+            Assert.Equal(new DateTime(2024, 3, 7, 14, 5, 9), back.Single().getDate("made").Value);
+
             var failing = new List<IDbCommand> { DB.Command("insert into dparts (name) values ('f')", conn, null), DB.Command("insert into nowhere values (1)", conn, null) };
             Assert.False(DB.ExecuteInTran(conn, failing, ref err));
             Assert.Contains("nowhere", err);
