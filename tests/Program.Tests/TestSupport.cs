@@ -116,7 +116,7 @@ namespace Program.Tests
                     if (steps.MoveNext())
                     {
                         waiting = steps.Current as System.Diagnostics.Process;
-                        until = DateTime.Now.AddMilliseconds(steps.Current is int ? (int)steps.Current : 150);
+                        until = DateTime.Now.AddMilliseconds(steps.Current is int ? (int)steps.Current : 250);
                     }
                     else { timer.Stop(); form.Close(); }
                 }
