@@ -20,7 +20,6 @@ namespace Common
         }
         return "";
       } catch (Exception e) {
-        resp = "";
         return e.Message;
       }
     }

@@ -77,17 +77,12 @@ namespace sql
         /// </summary>
         public static IDbCommand Command(IDbConnection conn, IDbTransaction tran, string query, string[] names, object[] values, DbType[] types)
         {
-            IDbCommand cmd = conn.CreateCommand();
-            cmd.CommandType = CommandType.Text;
-            cmd.CommandText = query;
-            cmd.Transaction = tran;
+            IDbCommand cmd = DORLAFEN.DB.QueryCommand(query, conn, tran);
             for (int i = 0; names != null && values != null && i < names.Length && i < values.Length; i++)
             {
-                IDbDataParameter par = cmd.CreateParameter();
-                par.ParameterName = names[i];
-                par.DbType = types != null && i < types.Length ? types[i] : getDBType(values[i]);
-                par.Value = values[i] is DTime ? (values[i] as DTime).Value : values[i];
-                cmd.Parameters.Add(par);
+                DORLAFEN.DB.AddParam(cmd, names[i], values[i]);
+                if (types != null && i < types.Length)
+                    ((IDbDataParameter)cmd.Parameters[cmd.Parameters.Count - 1]).DbType = types[i];
             }
             return cmd;
         }
