@@ -50,14 +50,13 @@ namespace Program.Tests
             DBUtils.Server = server;
             DBUtils.Password = password;
             DBUtils.DataBase = "billing";   // a new database name rebuilds the connection string
-            string shown = null;
-            var timer = TestSupport.Answer(f => f.GetType().Name.Contains("MessageBox"),
-                f => { shown = f.Text; f.DialogResult = DialogResult.OK; });
+            var shown = new System.Collections.Generic.List<string>();
+            var timer = TestSupport.AnswerMessageBox(shown, () => DialogResult.OK);
             try
             {
                 DBUtils.OpenConnection.ToString();
                 Assert.True(DBUtils.Disconnected);
-                Assert.NotNull(shown);
+                Assert.Single(shown);
             }
             finally
             {

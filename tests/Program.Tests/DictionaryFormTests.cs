@@ -89,7 +89,7 @@ namespace Program.Tests
             Assert.True(form.RefreshDictionary());
             var answers = new List<string>();
             var reply = DialogResult.OK;
-            var timer = TestSupport.Answer(f => f.GetType().Name.Contains("MessageBox"), f => { answers.Add(f.Text); f.DialogResult = reply; });
+            var timer = TestSupport.AnswerMessageBox(answers, () => reply);
 
             foreach (var s in Keys(1, "name", "type " + new string('x', 60), "key Return")) yield return s;
             yield return 300;

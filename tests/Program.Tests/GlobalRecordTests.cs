@@ -139,14 +139,14 @@ namespace Program.Tests
             Assert.True(p.DBUpdateMessage(conn, new[] { "name", "amount" }, new object[] { "cog", 2 }));
             Assert.Equal("cog", TestSupport.Scalar("select name from gparts"));
 
-            string shown = null;
-            var timer = TestSupport.Answer(f => f.GetType().Name.Contains("MessageBox"), f => { shown = f.Text; f.DialogResult = DialogResult.OK; });
+            var shown = new List<string>();
+            var timer = TestSupport.AnswerMessageBox(shown, () => DialogResult.OK);
             try
             {
                 Assert.False(p.DBUpdateMessage(conn, new[] { "name", "no_such_column" }, new object[] { "wheel", 3 }));
             }
             finally { timer.Stop(); }
-            Assert.NotNull(shown);
+            Assert.Single(shown);
             Assert.Equal("cog", TestSupport.Scalar("select name from gparts"));
             Assert.Equal(2, TestSupport.Scalar("select amount from gparts"));
         }

@@ -73,11 +73,12 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// Answers the next message boxes with the given result and returns the timer to stop.
+        /// Answers each message box that opens with reply() and adds its title to shown; returns
+        /// the timer to stop.
         /// </summary>
-        public static Timer AnswerMessageBox(DialogResult result)
+        public static Timer AnswerMessageBox(List<string> shown, Func<DialogResult> reply)
         {
-            return Answer(f => f.GetType().Name.Contains("MessageBox"), f => f.DialogResult = result);
+            return Answer(f => f.GetType().Name.Contains("MessageBox"), f => { shown.Add(f.Text); f.DialogResult = reply(); });
         }
 
         /// <summary>
