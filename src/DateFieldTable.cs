@@ -938,7 +938,7 @@ public class DateFieldTable
 
                             TableLayoutPanel p = new TableLayoutPanel();
                             g.Controls.Add(p);
-                            p.Dock = DockStyle.Fill;
+                            p.Dock = DockStyle.Top;
                             p.AutoSize = true;
 
                             if (cll.Mask.Length > 0)

@@ -33,7 +33,7 @@ namespace Common
             if (!records.Any()) return String.Empty;
             var stream = new MemoryStream();
             var writer = new StreamWriter(stream);
-            if (headers != null) writer.WriteLine(GenerateHeader(headers));
+            if (headers != null) writer.WriteLine(GenerateHeader(headers, separator));
             foreach (var record in records)
                 writer.WriteLine(String.Join(separator, record.Select(v => ClearData(v))));
             // Flush is needed before rewinding, or text still buffered in the writer would be
@@ -46,13 +46,13 @@ namespace Common
             }
         }
 
-        private static string GenerateHeader(string[] headers, char separator = ',')
+        private static string GenerateHeader(string[] headers, string separator = ",")
         {
             var sb = new StringBuilder();
             foreach (var s in headers)
                 sb.AppendFormat("{0}{1}", s, separator);
 
-            return sb.ToString().TrimEnd(separator);
+            return sb.ToString().TrimEnd(separator.ToCharArray());
         }
 
         private static string ClearData(string o)

@@ -586,7 +586,7 @@ public class DateFieldTable {
                         outer.Padding = new Padding(5,0,5,5);
                         TableLayoutPanel t = new TableLayoutPanel();
                         outer.Controls.Add(t);
-                        t.Dock = DockStyle.Fill;
+                        t.Dock = DockStyle.Top;
                         t.AutoSize = true;
                         if (cf.Mask.Length > 0) {
                             outer.Text = cf.Mask;

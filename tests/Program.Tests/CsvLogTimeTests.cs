@@ -25,7 +25,7 @@ namespace Program.Tests
             var records = new List<List<string>> { new List<string> { "a\"b", null }, new List<string> { "1", "2" } };
             string csv = CsvExport.Generate(records, ";", new[] { "x", "y" });
             string nl = Environment.NewLine;
-            Assert.Equal("x,y" + nl + "\"\ta\"\"b\";\"\t\"" + nl + "\"\t1\";\"\t2\"" + nl, csv);
+            Assert.Equal("x;y" + nl + "\"\ta\"\"b\";\"\t\"" + nl + "\"\t1\";\"\t2\"" + nl, csv);
             Assert.Equal("", CsvExport.Generate(new List<List<string>>(), ",", new[] { "x" }));
 
             string folder = Path.Combine(Path.GetTempPath(), "csvlogtime", "export");

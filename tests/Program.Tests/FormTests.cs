@@ -167,6 +167,15 @@ namespace Program.Tests
             Assert.False(t.GetControls("secret").Single().Visible);
             Assert.Equal(new[] { t.Get("city") }, t.GetControls("inner."));
 
+            // the nested table's box keeps its contents' height through layout passes
+            var inner = t.Get("inner");
+            int boxHeight = inner.Parent.Height;
+            for (int i = 0; i < 3; i++) { form.Width += 30; form.Height += 10; yield return 200; }
+            Assert.Equal(boxHeight, inner.Parent.Height);
+            Assert.Equal(inner.PreferredSize.Height, inner.Height);
+            var after = t.Get("afterBox");
+            Assert.True(form.ClientRectangle.Contains(form.RectangleToClient(after.RectangleToScreen(after.ClientRectangle))));
+
             foreach (var s in Press(t, "nameBox", "type Bob", "key Return")) yield return s;
             Assert.Contains("name=Bob", host.Sent);
             foreach (var s in Press(t, "countBox", "type 5", "key Tab")) yield return s;
