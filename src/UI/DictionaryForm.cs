@@ -34,6 +34,13 @@ namespace UI
 
             gvTable.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             this.Text = format.Title;
+            // Mono's grid removes a row on Delete without raising UserDeletingRow, so there the
+            // key is handed to that handler instead.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                gvTable.AllowUserToDeleteRows = false;
+                gvTable.KeyDown += gvTable_DeleteKey;
+            }
         }
 
         /// <summary>
@@ -391,6 +398,21 @@ namespace UI
                     e.Cancel = true;
                 }
             }
+        }
+
+        private void gvTable_DeleteKey(object sender, KeyEventArgs e)
+        {
+            DataGridViewRow row = gvTable.CurrentRow;
+            if (e.KeyCode != Keys.Delete || row == null || row.IsNewRow)
+                return;
+            var args = new DataGridViewRowCancelEventArgs(row);
+            gvTable_UserDeletingRow(gvTable, args);
+            if (!args.Cancel)
+            {
+                gvTable.Rows.Remove(row);
+            }
+            // Mono drops the keyboard focus when the message box closes.
+            gvTable.Focus();
         }
 
         private void DictionaryForm_Load(object sender, EventArgs e)

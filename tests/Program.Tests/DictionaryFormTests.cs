@@ -14,7 +14,7 @@ namespace Program.Tests
 
         public DictionaryFormTests()
         {
-            TestSupport.Exec("create table if not exists colors (id int unsigned auto_increment primary key, name varchar(50) not null, code varchar(10), secret varchar(20), pass varchar(100)) default charset=utf8mb4",
+            TestSupport.Exec("drop table if exists shades", "create table if not exists colors (id int unsigned auto_increment primary key, name varchar(50) not null, code varchar(10), secret varchar(20), pass varchar(100)) default charset=utf8mb4",
                 "truncate colors", "insert into colors (id, name, code, secret, pass) values (1, 'red', '001', 's1', 'p1'), (2, 'blue', '002', 's2', 'p2')");
             TestSupport.UseDBUtils();
             var format = new TableFormat("colors", "Colors");
@@ -73,17 +73,6 @@ namespace Program.Tests
             Assert.Equal("777", Scalar("select code from colors where name = 'teal'"));
         }
 
-        /// <summary>
-        /// What .NET's grid does on the Delete key: UserDeletingRow, then the removal unless it
-        /// was cancelled. Mono's grid removes the row without raising the event.
-        /// </summary>
-        void DeleteKey(int row)
-        {
-            var e = new DataGridViewRowCancelEventArgs(grid.Rows[row]);
-            typeof(DataGridView).GetMethod("OnUserDeletingRow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(grid, new object[] { e });
-            if (!e.Cancel) grid.Rows.RemoveAt(row);
-        }
-
         IEnumerator<object> FailedUpdateAndDelete()
         {
             Assert.True(form.RefreshDictionary());
@@ -97,20 +86,34 @@ namespace Program.Tests
             Assert.Equal("blue", grid.Rows[1].Cells["name"].Value);
             Assert.Equal("blue", Scalar("select name from colors where id = 2"));
 
+            int added = grid.Rows.Count - 1;
+            foreach (var s in Keys(added, "code", "type 777", "key Return")) yield return s;
+            foreach (var s in Keys(added, "name", "key Delete")) yield return s;
+            Assert.Single(answers);
+            Assert.Equal(3, grid.Rows.Count);
+
             reply = DialogResult.No;
-            DeleteKey(1);
+            foreach (var s in Keys(1, "name", "key Delete")) yield return s;
             yield return 300;
             Assert.Equal(2, answers.Count);
             Assert.Equal("2", grid.Rows[1].HeaderCell.Value);
             Assert.Equal(2L, Convert.ToInt64(Scalar("select count(*) from colors")));
 
+            // the grid keeps the focus after the question, so the next key acts there
             reply = DialogResult.Yes;
-            DeleteKey(1);
+            yield return TestSupport.Xdo(form, "key Delete");
             yield return 300;
-            timer.Stop();
             Assert.Equal(3, answers.Count);
             Assert.Equal(2, grid.Rows.Count);
             Assert.Equal(0L, Convert.ToInt64(Scalar("select count(*) from colors where id = 2")));
+
+            TestSupport.Exec("create table shades (color_id int unsigned, foreign key (color_id) references colors(id))", "insert into shades values (1)");
+            foreach (var s in Keys(0, "name", "key Delete")) yield return s;
+            yield return 300;
+            timer.Stop();
+            Assert.Equal(5, answers.Count);
+            Assert.Equal("1", grid.Rows[0].HeaderCell.Value);
+            Assert.Equal(1L, Convert.ToInt64(Scalar("select count(*) from colors")));
         }
 
         [Fact]
