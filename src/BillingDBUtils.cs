@@ -47,8 +47,8 @@ public class BillingDBUtils
     }
 
     /// <summary>
-    /// On failure the error is shown and the unopened, or half-set-up, connection is still
-    /// returned, not null.
+    /// On failure the error is shown and the connection is returned closed, not null, so callers
+    /// can test its State.
     /// </summary>
     public static IDbConnection OpenBillingConnection
     {
@@ -64,6 +64,7 @@ public class BillingDBUtils
             catch(System.Exception exc)
             {
                 MessageBox.Show(exc.Message);
+                conn.Close();
             }
             return conn;
         }

@@ -98,9 +98,9 @@ public class DBUtils
     {
         get
         {
-            // The builder is rebuilt only when the database name changes. Changes to Server,
-            // UserId or Password alone are not applied.
-            if (builder_ == null || builder_.Database != DataBase)
+            // The builder is rebuilt when the database name, Server, UserId or Password changes.
+            if (builder_ == null || builder_.Database != DataBase || (Server != null && DataBase != null &&
+                (builder_.Server != Server || builder_.UserID != UserId || builder_.Password != Password)))
             {
                 builder_ = new MySqlConnectionStringBuilder();
                 // Without a server and a database the builder stays empty, and the connection

@@ -23,9 +23,10 @@ public class DateItemStorage
     {
         if (t.StartDate != null)
         {
-            // Only the item is taken out of its bucket. An emptied day stays as a key, so
-            // ActiveAfterDate can still stop on that day and return an empty list.
+            // An emptied day is dropped as a key, so ActiveAfterDate goes on to the next day that
+            // holds items.
             if (changableItems_.ContainsKey(t.StartDate.Date)) changableItems_[t.StartDate.Date].Remove(t);
+            if (changableItems_.ContainsKey(t.StartDate.Date) && changableItems_[t.StartDate.Date].Count == 0) changableItems_.Remove(t.StartDate.Date);
         }
         allItems_.Remove(t);
     }

@@ -20,6 +20,9 @@ public class PopMail
             // are.
             rx = new System.Text.RegularExpressions.Regex("=[0-9A-Z]{2}",
                 System.Text.RegularExpressions.RegexOptions.Multiline);
+            // Soft line breaks are removed first, so a wrapped line joins back into one and an
+            // encoded "=" at a line end keeps its line break.
+            input = input.Replace("=\r\n", "");
             System.Text.RegularExpressions.MatchCollection mc = rx.Matches(input);
             foreach (System.Text.RegularExpressions.Match m in mc)
             {
@@ -28,9 +31,6 @@ public class PopMail
                 char c = (char)Convert.ToInt32(m.Groups[0].Value.Substring(1), 16);
                 input = input.Replace(m.Groups[0].Value, c.ToString());
             }
-            // Soft line breaks are removed after the escapes are replaced, so a wrapped line joins
-            // back into one.
-            input = input.Replace("=\r\n", "");
             return input;
         }
 
@@ -71,9 +71,8 @@ public class PopMail
                 // Decode and write errors are swallowed. A bad base64 body or an existing file
                 // (CreateNew) leaves nothing written and gives no signal.
                 byte[] convertedContent = Convert.FromBase64String(fileContent);
-                FileStream open = new FileStream(fileName, FileMode.CreateNew);
-                open.Write(convertedContent, 0, convertedContent.Length);
-                open.Close();
+                using (FileStream open = new FileStream(fileName, FileMode.CreateNew))
+                    open.Write(convertedContent, 0, convertedContent.Length);
             }
             catch (Exception)
             {
@@ -335,17 +334,19 @@ public class PopMail
             // Content-Disposition: attachment;
             // AAAAAAA filename="mgte00z00_setup00_y19m03d07_ft.sql"BBBBBBBB
             System.Text.RegularExpressions.Regex rx;
-            // The greedy group runs to the last word boundary on the line, so the closing quote is
-            // usually outside the captured name.
-            rx = new System.Text.RegularExpressions.Regex("\\bfilename=\\\"(.*)\\b");
+            // The group stops before the closing quote, so parameters after the name stay out of
+            // it.
+            rx = new System.Text.RegularExpressions.Regex("\\bfilename=\\\"([^\"]*)\\b");
             System.Text.RegularExpressions.MatchCollection mc = rx.Matches(Text);
             foreach (System.Text.RegularExpressions.Match m in mc)
             {
                 Attach att = new Attach();
                 att.FileName = m.Groups[1].Value;
                 string cd1 = "Content-Disposition: attachment;" + PopMail.CRLF + " filename=\"" + att.FileName + "\"";
-                // try to splitt attachments
-                att.Text = parseValue(Text, cd1, "--", true);
+                // try to splitt attachments; a filename outside an attachment part, such as an
+                // inline one, is not found and skipped
+                try { att.Text = parseValue(Text, cd1, "--", true); }
+                catch (Exception) { continue; }
                 // Drops the part's header lines, keeping only what follows the first blank line as
                 // the base64 payload.
                 var pStart = att.Text.IndexOf(PopMail.CRLF + PopMail.CRLF);
@@ -387,13 +388,13 @@ public class PopMail
         public int Size = 0;
 
         /// <summary>
-        /// Expects "+OK count size". Anything shorter leaves both at 0, and non-numeric fields
-        /// throw FormatException.
+        /// Expects "+OK count size". Anything shorter, or an error reply, leaves both at 0, and
+        /// non-numeric fields throw FormatException.
         /// </summary>
         override protected void Parse()
         {
             string[] parts = Text.Split(new char[] { ' ' });
-            if (parts.Length > 2)
+            if (parts.Length > 2 && Status == Ok)
             {
                 Count = Convert.ToInt32(parts[1]);
                 Size = Convert.ToInt32(parts[2]);
@@ -445,10 +446,13 @@ public class PopMail
             string t = r.ReadLine();
             // A "-ERR" reply is not followed by a multi-line body, so reading stops at once. An
             // empty line here would throw on t[0].
-            if (t[0] != '-')
+            if (t == null || t[0] != '-')
                 for (; t != "."; t = r.ReadLine())
                 {
-                    lines.Add(t);
+                    // The connection closed before the terminating "." line.
+                    if (t == null) throw new InvalidOperationException("Connection closed while reading a message");
+                    // A leading dot of a body line is byte-stuffed by the server.
+                    lines.Add(t.StartsWith(".") ? t.Substring(1) : t);
                 }
             ans.Create(lines);
         }
@@ -511,6 +515,12 @@ public class PopMail
             my_Answer = new Answer();
             my_Command.Send(NetStrm, RdStrm, my_Answer);
             AddLog(my_Answer.Text);
+            // A refused login ends here, as a failed connect.
+            if (my_Answer.Status != Answer.Ok)
+            {
+                Server.Close();
+                return null;
+            }
 
             StatAnswer my_StatAnswer = Stat();
             // Stat already logged this reply, so it appears twice in the log.
@@ -521,6 +531,7 @@ public class PopMail
         catch (System.InvalidOperationException ex)
         {
             AddLog("Error: " + ex.ToString());
+            Server.Close();
         }
         return null;
     }

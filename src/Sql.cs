@@ -260,9 +260,9 @@ public class Sql
             	// A factory's Create(reader) already reads the row, and the object is read a
             	// second time on the next line.
             	T t = factory == null ? new T() : factory.Create(reader) ;
-                // When Read fails the method falls through to the reader.Close() below and returns
-                // false, leaving result unchanged.
-                if (t.Read(reader))
+                // When the factory skips the row or Read fails the method falls through to the
+                // reader.Close() below and returns false, leaving result unchanged.
+                if (t != null && t.Read(reader))
                 {
                 	reader.Close();
 					// The reader is closed before InitMembers so that any nested query on the
@@ -315,7 +315,10 @@ public class Sql
 						return false;
                 }
                 else
+                {
+                	reader.Close();
                 	return false;
+                }
             }
 
             reader.Close();
@@ -471,7 +474,8 @@ public class Sql
     {
         uint cnt = (uint)r.FieldCount;
 
-        List<String> fields = format.UsedFields;
+        // A copy, so removing the unused fields leaves the format's own list as it is.
+        List<String> fields = format.UsedFields == null ? null : new List<String>(format.UsedFields);
         // Without UsedFields all reader columns are taken in reader order.
         if (fields == null)
         {
@@ -486,8 +490,6 @@ public class Sql
         {
         	foreach(String s in format.UnUsedFields)
         	{
-        		// When UsedFields is set, this removes from the format's own list, so the format
-        		// is changed for every later call too.
         		fields.Remove(s);
         	}
         }

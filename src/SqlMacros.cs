@@ -83,7 +83,7 @@ public class SqlMacros
             }
             else
             {
-                ret = String.Format("{0}", value);
+                ret = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
             }
         }
         return ret;
@@ -104,11 +104,15 @@ public class SqlMacros
                 {
                     case DataModel.TableFormat.Type.Integer:
                     case DataModel.TableFormat.Type.Double:
-                        ret = String.Format("{0}", value);
+                        ret = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
                         break;
                     case DataModel.TableFormat.Type.String:
                     case DataModel.TableFormat.Type.Text:
                         ret = SqlValue(String.Format("{0}", value));
+                        break;
+                    default:
+                        // DateTime, Boolean and Unknown fields are written by the value's own type.
+                        ret = SqlValue(value);
                         break;
                 }
             }
@@ -120,7 +124,7 @@ public class SqlMacros
                 }
                 else
                 {
-                    ret = String.Format("{0}", value);
+                    ret = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
                 }
             }
         }

@@ -40,8 +40,11 @@ namespace Common
       if (mut_ != null) mut_.WaitOne();
       string rs = string.Format("{0} {1}\t{2}\r\n", DTime.ToMMddyyyy(DateTime.Now.Date, "/"), 
         DTime.ToPM_AM_Time(DateTime.Now.TimeOfDay), s);
-      System.IO.File.AppendAllText(path, rs);
-      if (mut_ != null) mut_.ReleaseMutex();
+      try {
+        System.IO.File.AppendAllText(path, rs);
+      } finally {
+        if (mut_ != null) mut_.ReleaseMutex();
+      }
     }
 
     public static LogFunc func = null;

@@ -64,8 +64,8 @@ namespace Common
         JSonItem il2 = item.Get("viewport.center.lng");
         if (il != null && il2 != null) {
           res = new double[2];
-          res[0] = Convert.ToDouble(il.Value.Trim());
-          res[1] = Convert.ToDouble(il2.Value.Trim());
+          res[0] = Convert.ToDouble(il.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+          res[1] = Convert.ToDouble(il2.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
           if (Distances != null) {
             Distances.SavePosition(a, res);
           }
@@ -91,7 +91,7 @@ namespace Common
           string sdist = il.Value.Trim();
           int pos2 = sdist.IndexOf(" ");
           if (pos2 > 0) {
-            distance = Convert.ToDouble(sdist.Substring(0, pos2).Trim());
+            distance = Convert.ToDouble(sdist.Substring(0, pos2).Trim(), System.Globalization.CultureInfo.InvariantCulture);
             if (sdist.Substring(pos2, 3) == " ft") {
               distance /= 5280.0;
             }
@@ -117,18 +117,18 @@ namespace Common
     public string Address { get { return address_; } }
 
     public static string GetGoogleJSon(string a1, string a2) {
-      string url = string.Format("http://maps.google.com/maps?f=d&source=s_d&saddr={0}&daddr={1}&hl=en&output=json", a1, a2);
+      string url = string.Format("http://maps.google.com/maps?f=d&source=s_d&saddr={0}&daddr={1}&hl=en&output=json", Uri.EscapeDataString(a1), Uri.EscapeDataString(a2));
       string resp = "";
       string res = HTTPUtils.GetRequest(url, ref resp);
       return resp;
     }
     public static void OpenGoogle(MapAddress a1, MapAddress a2) {
       string url = string.Format("http://maps.google.com/maps?f=d&source=s_d&saddr={0}&daddr={1}&hl=en&output=html", 
-        a1.Address, a2.Address);
+        Uri.EscapeDataString(a1.Address), Uri.EscapeDataString(a2.Address));
       System.Diagnostics.Process.Start(url);
     }
     public void OpenGoogle() {
-      string url = string.Format(" http://maps.google.com/maps?f=q&source=s_q&hl=en&geocode=&q={0}", Address);
+      string url = string.Format("http://maps.google.com/maps?f=q&source=s_q&hl=en&geocode=&q={0}", Uri.EscapeDataString(Address));
       System.Diagnostics.Process.Start(url);
     }
     public static void OpenGooglePoly(List<MapAddress> aa) {
@@ -140,7 +140,7 @@ namespace Common
         }
       }
       string url = string.Format("http://maps.google.com/maps?f=d&source=s_d&saddr={0}&daddr={1}&hl=en&output=html",
-        a1, a2);
+        Uri.EscapeDataString(a1), Uri.EscapeDataString(a2));
       System.Diagnostics.Process.Start(url);
     }
 

@@ -84,7 +84,9 @@ namespace Common
         return StartTime + FullTime;
       }
       set {
-        length_ = (uint)((value - start_).Ticks / StepType.Steps[step_].Time.Ticks);
+        // A step of no length (Unknown) gives no unit count, so the length stays.
+        long step = StepType.Steps[step_].Time.Ticks;
+        if (step > 0) length_ = (uint)((value - start_).Ticks / step);
       }
     }
     public TimeSpan Start { 

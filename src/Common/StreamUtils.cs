@@ -12,7 +12,8 @@ namespace Common {
       string sfile = StreamUtils.GetString(stream);
       Console.WriteLine(sfile);
       long size = 0;
-      if (File.Exists(sfile)) {
+      // Only files inside the server's working folder are sent.
+      if (InFolder(sfile) && File.Exists(sfile)) {
         Console.WriteLine("exists");
         size = new FileInfo(sfile).Length;
       } else {
@@ -21,23 +22,23 @@ namespace Common {
       StreamUtils.PutLong(size, stream);
       if (size > 0) {
         // File does exist - send it
-        FileStream fstream = File.OpenRead(sfile);
-        int bcount = fstream.Read(buffer, 0, buffer.Length);
-        Console.Write("Sent: ");
-        string s = "";
-        int send_bytes = 0;
-        while (bcount != 0) {
-          stream.Write(buffer, 0, bcount);
-          send_bytes += bcount;
-          if (s.Length > 0) Console.Write("".PadRight(s.Length, '\b'));
-          s = send_bytes.ToString();
-          Console.Write(s);
-          if (bcount < buffer.Length) { // last block
-            break;//  <- we should not wait for bcount == 0 - it freezes
+        using (FileStream fstream = File.OpenRead(sfile)) {
+          int bcount = fstream.Read(buffer, 0, buffer.Length);
+          Console.Write("Sent: ");
+          string s = "";
+          int send_bytes = 0;
+          while (bcount != 0) {
+            stream.Write(buffer, 0, bcount);
+            send_bytes += bcount;
+            if (s.Length > 0) Console.Write("".PadRight(s.Length, '\b'));
+            s = send_bytes.ToString();
+            Console.Write(s);
+            if (bcount < buffer.Length) { // last block
+              break;//  <- we should not wait for bcount == 0 - it freezes
+            }
+            bcount = fstream.Read(buffer, 0, buffer.Length);
           }
-          bcount = fstream.Read(buffer, 0, buffer.Length);
         }
-        fstream.Close();
         Console.WriteLine("");
       }
     }
@@ -48,41 +49,48 @@ namespace Common {
       long size = StreamUtils.GetLong(stream);
       string sfile = StreamUtils.GetString(stream);
       if (size <= 0) { Console.WriteLine("File on the client is empty"); return false; }
+      if (!InFolder(sfile)) { Console.WriteLine("Target is outside the working folder"); return false; }
       Console.Write(size.ToString());
       Console.WriteLine(" of " + sfile);
-      FileStream fstream = new FileStream(sfile, FileMode.Create);
-      byte[] buffer = new byte[4096];
-      int bcount = stream.Read(buffer, 0, buffer.Length);
-      Console.Write("Received: ");
-      string s = "";
-      int received_bytes = 0;
-      DateTime dd = DateTime.Now;
-      while (true) {
-        if (bcount != 0) {
-          dd = DateTime.Now;
-          int num = Math.Min(bcount, (int)(size - received_bytes));
-          fstream.Write(buffer, 0, num);
-          if (s.Length > 0) Console.Write("".PadRight(s.Length, '\b'));
-          received_bytes += num;
-          s = received_bytes.ToString();
-          Console.Write(s);
-          if (received_bytes >= size) {
-            res = true;
-            break;
+      using (FileStream fstream = new FileStream(sfile, FileMode.Create)) {
+        byte[] buffer = new byte[4096];
+        int bcount = stream.Read(buffer, 0, buffer.Length);
+        Console.Write("Received: ");
+        string s = "";
+        int received_bytes = 0;
+        DateTime dd = DateTime.Now;
+        while (true) {
+          if (bcount != 0) {
+            dd = DateTime.Now;
+            int num = Math.Min(bcount, (int)(size - received_bytes));
+            fstream.Write(buffer, 0, num);
+            if (s.Length > 0) Console.Write("".PadRight(s.Length, '\b'));
+            received_bytes += num;
+            s = received_bytes.ToString();
+            Console.Write(s);
+            if (received_bytes >= size) {
+              res = true;
+              break;
+            }
+            bcount = stream.Read(buffer, 0, buffer.Length);
+          } else {
+            if ((DateTime.Now - dd).TotalSeconds > 10) {
+              Console.WriteLine("Error: timeout. Client doesn't answer");
+              res = false;
+              break;
+            }
+            Thread.Sleep(200);
           }
-          bcount = stream.Read(buffer, 0, buffer.Length);
-        } else {
-          if ((DateTime.Now - dd).TotalSeconds > 10) {
-            Console.WriteLine("Error: timeout. Client doesn't answer");
-            res = false;
-            break;
-          }
-          Thread.Sleep(200);
         }
       }
-      fstream.Close();
       Console.WriteLine("");
       return res;
+    }
+
+    // A path is kept to the working folder and the folders below it.
+    static bool InFolder(string path) {
+      string folder = Path.GetFullPath(Directory.GetCurrentDirectory()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+      return path != null && Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal);
     }
 
     public static void PutString(string val, Stream stream) {
@@ -92,8 +100,9 @@ namespace Common {
     }
     public static string GetString(Stream stream) {
       int len = GetInt(stream);
+      if (len < 0) return null;
       byte[] buff = new byte[len];
-      stream.Read(buff, 0, buff.Length);
+      ReadAll(stream, buff);
       string s = System.Text.Encoding.ASCII.GetString(buff);
       return s;
     }
@@ -114,14 +123,22 @@ namespace Common {
       int len = stream.ReadByte();
       if (len < 0) return len;
       byte[] buff = new byte[len]; 
-      stream.Read(buff, 0, buff.Length);
+      ReadAll(stream, buff);
       return BitConverter.ToInt64(buff, 0);
     }
     public static int GetInt(Stream stream) {
       int len = stream.ReadByte();
+      if (len < 0) return len;
       byte[] buff = new byte[len];
-      stream.Read(buff, 0, buff.Length);
+      ReadAll(stream, buff);
       return BitConverter.ToInt32(buff, 0);
+    }
+    // A network read may return fewer bytes than asked, so reading goes on until the buffer is full.
+    static void ReadAll(Stream stream, byte[] buff) {
+      for (int got = 0, n; got < buff.Length; got += n) {
+        n = stream.Read(buff, got, buff.Length - got);
+        if (n <= 0) throw new EndOfStreamException();
+      }
     }
 
     public static void PutBytes(Stream s, byte[] bb) {

@@ -178,10 +178,10 @@ namespace DORLAFEN
             }
 
             if (ret)
-                tran.Commit();
+                tran?.Commit();
             else
             {
-                tran.Rollback();
+                tran?.Rollback();
                 MessageBox.Show(error);
             }
             return ret;
@@ -193,20 +193,22 @@ namespace DORLAFEN
             bool res = true;
             try
             {
+                // One command a record, with a parameter for each of its fields.
                 foreach (Record R in records)
                 {
+                    IDbCommand cmd = QueryCommand(query, conn, tran);
                     foreach (string key in R.Keys)
                     {
-                        IDbCommand cmd = QueryCommand(query, conn, tran);
                         AddParam(cmd, key, R[key]);
-                        res = ExecuteOnRow(cmd, ref err);
-                        if (!res) break;
                     }
+                    res = ExecuteOnRow(cmd, ref err);
+                    if (!res) break;
                 }
             }
             catch(Exception e) 
             {
                 err = e.Message;
+                res = false;
             }
             return res;
         }
@@ -304,8 +306,8 @@ namespace DORLAFEN
                 if (!result) break;
             }
             if (result) 
-                tran.Commit();
-            else  tran.Rollback();
+                tran?.Commit();
+            else  tran?.Rollback();
 
             return result;
         }
@@ -322,11 +324,11 @@ namespace DORLAFEN
             bool result = ExecuteOnRow(cm, ref err);
             if (result)
             {
-                tran.Commit();
+                tran?.Commit();
             }
             else
             {
-                tran.Rollback();
+                tran?.Rollback();
             }
             return result;
         }
@@ -338,11 +340,11 @@ namespace DORLAFEN
             bool result = ExecuteOnRow(cm, ref err);
             if (result)
             {
-                tran.Commit();
+                tran?.Commit();
             }
             else
             {
-                tran.Rollback();
+                tran?.Rollback();
             }
             return result;
         }

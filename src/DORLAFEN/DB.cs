@@ -401,7 +401,7 @@ namespace DORLAFEN
 			}
 			catch (Exception)
 			{
-
+				reader.Close();
 			}
             return false;
         }

@@ -140,7 +140,7 @@ namespace DORLAFEN
         }
         public static string asString(object o)
         {
-            return o == null ? "" : o as string;
+            return o == null ? "" : Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture);
         }
         public static DTime asDate(object val)
         {

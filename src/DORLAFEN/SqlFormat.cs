@@ -75,7 +75,7 @@ namespace DORLAFEN
                 }
                 else
                 {
-                    ret = string.Format("{0}", value);
+                    ret = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
                 }
             }
             return ret;
@@ -97,11 +97,15 @@ namespace DORLAFEN
                     {
                         case TableFormat.Type.Integer:
                         case TableFormat.Type.Double:
-                            ret = string.Format("{0}", value);
+                            ret = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
                             break;
                         case TableFormat.Type.String:
                         case TableFormat.Type.Text:
                             ret = Value(string.Format("{0}", value));
+                            break;
+                        default:
+                            // DateTime, Boolean and Unknown fields are written by the value's own type.
+                            ret = Value(value);
                             break;
                     }
                 }
@@ -113,7 +117,7 @@ namespace DORLAFEN
                     }
                     else
                     {
-                        ret = string.Format("{0}", value);
+                        ret = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value);
                     }
                 }
             }
@@ -194,7 +198,7 @@ namespace DORLAFEN
 			
 			ret += " ON DUPLICATE KEY UPDATE ";
 
-			var upds = updated.Split(new char[] { ';', ',', ' ' }).Select(s => string.Format("`{0}`=VALUES(`{0}`)", s)).ToList();
+			var upds = updated.Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => string.Format("`{0}`=VALUES(`{0}`)", s)).ToList();
 			ret += string.Join(",", upds);
 			return ret;
 		}

@@ -54,7 +54,7 @@ namespace DORLAFEN
         static public bool LoadUsers()
         {
             init();
-            return true;
+            return users_ != null;
         }
         static public bool LoadUsers(string query, System.Data.IDbConnection conn, System.Data.IDbTransaction tran)
         {

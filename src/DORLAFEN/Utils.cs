@@ -111,7 +111,7 @@ namespace DORLAFEN
                             res = "";
                             break;
                         }
-                        res = Encoding.ASCII.GetString(dbb);
+                        res = Encoding.UTF8.GetString(dbb);
                         break;
                     case DbType.DateTime:
                         res = new DTime( new DateTime(BitConverter.ToInt64(dbb, 0)));
@@ -227,7 +227,7 @@ namespace DORLAFEN
                 else if (o.GetType() == typeof(byte[]))
                 { res = (byte[])o; tp = 13; }
 
-                else if (o.GetType() == typeof(string)) { res = Encoding.ASCII.GetBytes(o as string); tp = 16; }
+                else if (o.GetType() == typeof(string)) { res = Encoding.UTF8.GetBytes(o as string); tp = 16; }
                 else if (o.GetType() == typeof(DateTime))
                 { res = BitConverter.GetBytes(((DateTime)o).Ticks); tp = 6; }
                 else if (o.GetType() == typeof(DTime))

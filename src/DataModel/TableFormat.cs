@@ -125,7 +125,7 @@ namespace DataModel
         public static List<string> FieldList(IDataReader r, TableFormat format)
         {
             int count = r.FieldCount;
-            List<string> res = format.UsedFields;
+            List<string> res = format.UsedFields == null ? null : new List<string>(format.UsedFields);
             if (res == null)
             {
                 res = new List<string>();

@@ -332,9 +332,10 @@ namespace Profile
                         proIdx = t.GetType().GetProperty(name);
                         object value = null;
                         if (proIdx != null) value = proIdx.GetValue(t, null);
-                        if (value != null)
+                        // Only the item's own entry is removed, not one that another item holds.
+                        if (value != null && items_.ContainsKey(name) && items_[name].ContainsKey(value) && items_[name][value] == t)
                         {
-                            if (items_.ContainsKey(name)) items_[name].Remove(value);
+                            items_[name].Remove(value);
                         }
                     }
                 }

@@ -57,6 +57,11 @@ namespace Program.Tests
                 DBUtils.OpenConnection.ToString();
                 Assert.True(DBUtils.Disconnected);
                 Assert.Single(shown);
+                // a retry with the right server and password, on the same database, connects
+                DBUtils.Server = TestSupport.Server;
+                DBUtils.Password = TestSupport.Password;
+                Assert.Equal("billing", Scalar(DBUtils.OpenConnection, "select database()"));
+                Assert.Single(shown);
             }
             finally
             {

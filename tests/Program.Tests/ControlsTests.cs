@@ -28,6 +28,9 @@ namespace Program.Tests
             Assert.Equal(4u, s.DBLength);
             s.EndTime = T(13);
             Assert.Equal(10u, s.Length);
+            var unknown = new Shift(StepType.Type.None, T(8), 2);
+            unknown.EndTime = T(9);
+            Assert.Equal(2u, unknown.Length);
 
             var late = new Shift(StepType.Type.Minute15, T(12, 15), 3);
             Assert.Equal("12:15 PM - 01:00 PM", late.IntervalInfo);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Xunit;
 
@@ -66,6 +67,11 @@ namespace Program.Tests
                 threads.ForEach(t => t.Start());
                 threads.ForEach(t => t.Join());
                 Assert.Equal(103, File.ReadAllLines(path).Length);
+
+                // a failed write lets go of the lock, so another thread still logs
+                Assert.ThrowsAny<Exception>(() => Logger.FileLog("lost", Path.GetTempPath()));
+                Assert.True(Task.Run(() => Logger.Log("after")).Wait(5000));
+                Assert.Equal(104, File.ReadAllLines(path).Length);
             }
             finally
             {

@@ -17,6 +17,11 @@ namespace Program.Tests
         public override uint GetHistoryType() { return 5; }
     }
 
+    class ThrowingFactory : DBItemFactory<DPart>
+    {
+        public override DPart Create(IDataReader reader) { throw new InvalidCastException(); }
+    }
+
     public class DorlafenRecordTests
     {
         IDbConnection conn;
@@ -105,6 +110,9 @@ namespace Program.Tests
             var none = new DPart.List_t();
             Assert.False(DPart.LoadList(DB.Select("select * from no_such_table", conn), none));
             Assert.Empty(none);
+            // a row that throws while read leaves the connection free for the next command
+            Assert.False(DPart.LoadList(DB.Select("select * from dparts", conn), none, new ThrowingFactory()));
+            Assert.True(DPart.LoadList(DB.Select("select * from dparts", conn), none));
         }
 
         [Fact]
@@ -152,6 +160,9 @@ namespace Program.Tests
             rows[0]["qty"] = 10u;
             Assert.True(DB.ExecuteOnRow(conn, null, SqlFormat.InsertUpdateBulkQuery("dparts", rows, "id,name,qty", "qty", ""), ref err), err);
             Assert.Equal(10u, Scalar("select qty from dparts where id = 1"));
+            rows[0]["qty"] = 11u;
+            Assert.True(DB.ExecuteOnRow(conn, null, SqlFormat.InsertUpdateBulkQuery("dparts", rows, "id,name,qty", "qty, name", ""), ref err), err);
+            Assert.Equal(11u, Scalar("select qty from dparts where id = 1"));
 
             var many = Enumerable.Range(3, 5).Select(i => Record.Create("id", (uint)i, "name", "n" + i)).ToList();
             var queries = SqlFormat.InsertBulkQueries("dparts", many, "", 2);
@@ -166,6 +177,24 @@ namespace Program.Tests
             Assert.True(DB.ExecuteOnRow(conn, null, SqlMacros.UpdateFieldsQuery("dparts", Record.Create("name", "m'\\", "qty", 6u), 4, "qty"), ref err), err);
             Assert.Equal("n4", Scalar("select name from dparts where id = 4"));
             Assert.Equal(6u, Scalar("select qty from dparts where id = 4"));
+
+            var listed = new List<Record> { Record.Create("n", "p1", "q", 1u), Record.Create("n", "p2", "q", 2u) };
+            Assert.True(DB.ExecuteOnList(conn, null, "insert into dparts (name, qty) values (@n, @q)", listed, ref err), err);
+            Assert.Equal(2u, Scalar("select qty from dparts where name = 'p2'"));
+
+            var format = new TableFormat("dparts", "Parts");
+            format.FieldTypes["made"] = TableFormat.Type.DateTime;
+            Assert.True(DB.ExecuteOnRow(conn, null, "update dparts set made = " + DB.Format.Value(new DateTime(2024, 3, 9), "made", format) + " where id = 4", ref err), err);
+            Assert.Equal(new DateTime(2024, 3, 9), Scalar("select made from dparts where id = 4"));
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.True(DB.ExecuteOnRow(conn, null, SqlMacros.UpdateFieldsQuery("dparts", Record.Create("qty", 7.6), 4, "qty"), ref err), err);
+                Assert.Equal(8u, Scalar("select qty from dparts where id = 4"));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
 
             long id = 0;
             var insert = SqlMacros.InsertQuery("dparts", Record.Create("id", 0u, "name", "x'\\y", "made", new DTime(new DateTime(2024, 3, 7, 14, 5, 9))), "id");

@@ -85,6 +85,13 @@ namespace Program.Tests
             DBObject one = null;
             Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select * from gdict where id = 99", conn, null), ref one));
             Assert.Null(one);
+
+            // a row that fails to read leaves the connection free for the next command
+            DataModel.DictItem item = null;
+            Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select id from gdict", conn, null), ref item, new Sql.Factory<DataModel.DictItem>()));
+            Assert.True(Sql.LoadIdList("id", "select id from gdict", conn, null, ids));
+            Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select id from gdict", conn, null), new DataModel.DictItem()));
+            Assert.True(Sql.LoadIdList("id", "select id from gdict", conn, null, ids));
         }
 
         [Fact]

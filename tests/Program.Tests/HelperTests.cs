@@ -23,7 +23,7 @@ namespace Program.Tests
         {
             var rec = new Dictionary<string, object>
             {
-                { "i", -5 }, { "u", 5u }, { "l", -6L }, { "ul", 6UL }, { "b", new byte[] { 1, 2, 3 } }, { "s", "text" },
+                { "i", -5 }, { "u", 5u }, { "l", -6L }, { "ul", 6UL }, { "b", new byte[] { 1, 2, 3 } }, { "s", "t\u00e9xt" },
                 { "empty", "" }, { "dt", new DateTime(2024, 3, 7, 14, 5, 9) }, { "dtime", new DTime(new DateTime(2024, 3, 8)) },
                 { "f", 1.5f }, { "d", 2.25 }, { "yes", true }, { "none", null },
             };
@@ -40,7 +40,7 @@ namespace Program.Tests
             DORLAFEN.Record typed;
             Assert.True(DUtils.UnpackRecord(out typed, packed));
             Assert.Equal(5u, typed.getUInt("u"));
-            Assert.Equal("text", DUtils.UnpackRecord<DORLAFEN.Record>(packed).getString("s"));
+            Assert.Equal("t\u00e9xt", DUtils.UnpackRecord<DORLAFEN.Record>(packed).getString("s"));
 
             var some = new Dictionary<string, object>();
             Assert.True(DUtils.UnpackRecord(some, DUtils.PackRecord(rec, "s,i")));

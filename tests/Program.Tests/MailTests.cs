@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -103,8 +107,47 @@ namespace Program.Tests
         public void WrongPasswordLogsTheRefusal()
         {
             var mail = new PopMail { Log = new ListBox() };
-            Assert.Throws<FormatException>(() => mail.Connect(Server, "tester", "wrong"));
+            Assert.Null(mail.Connect(Server, "tester", "wrong"));
             Assert.StartsWith("-ERR", (string)mail.Log.Items[mail.Log.Items.Count - 1]);
+            var stat = mail.Connect(Server, "tester", "secret");
+            mail.Disconnect();
+            Assert.Equal(3, stat.Count);
+        }
+
+        [Fact]
+        public void ConnectionClosedInAMessageEndsTheRetrieval()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            var server = Task.Run(() =>
+            {
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    var stream = peer.GetStream();
+                    new StreamReader(stream).ReadLine();
+                    var reply = Encoding.ASCII.GetBytes("+OK\r\nSubject: cut\r\n");
+                    stream.Write(reply, 0, reply.Length);
+                }
+            });
+            var mail = new PopMail { NetStrm = client.GetStream(), RdStrm = new StreamReader(client.GetStream()) };
+            var read = Task.Run(() => mail.RetrieveMessages(new PopMail.StatAnswer { Count = 1 }));
+            Assert.True(read.Wait(10000));
+            Assert.Empty(read.Result);
+            server.Wait();
+            client.Close();
+            listener.Stop();
+        }
+
+        [Fact]
+        public void OnlyAttachmentPartsAreTakenAsAttachments()
+        {
+            var answer = new PopMail.Answer();
+            answer.Create(string.Join("\r\n", "+OK", "Content-Type: multipart/mixed; boundary=\"B\"", "", "--B",
+                "Content-Type: image/png", "Content-Disposition: inline; filename=\"logo.png\"", "", "iVBO", "--B",
+                "Content-Disposition: attachment;", " filename=\"a.txt\"; size=3", "", "QUJD", "--B--"));
+            Assert.Equal("a.txt", answer.Attachments.Single().FileName);
+            Assert.Equal("QUJD", answer.Attachments.Single().Text);
         }
     }
 }

@@ -61,6 +61,8 @@ namespace Program.Tests
             Assert.Empty(store.ActiveAfterDate(D(12)));
             store.Remove(c);
             Assert.Equal(new IDateItem[] { b, d }, store.ActiveOnDate(D(12)));
+            store.Remove(a);
+            Assert.Equal(new IDateItem[] { d }, store.ActiveAfterDate(D(3)));
 
             var typed = new DateItemTypedStorage();
             var o = new OtherSpan("o", D(3), D(4));

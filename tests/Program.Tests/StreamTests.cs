@@ -17,7 +17,9 @@ namespace Program.Tests
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         TcpClient client = new TcpClient();
         NetworkStream serverEnd, clientEnd;
-        string dir = Path.Combine(Path.GetTempPath(), "streamtests");
+        // The server keeps to its working folder, so the files lie below it.
+        string dir = "streamtests";
+        string outside = Path.Combine(Path.GetTempPath(), "streamtests-outside.bin");
 
         public StreamTests()
         {
@@ -60,6 +62,12 @@ namespace Program.Tests
             StreamUtils.PutString(Path.Combine(dir, "missing.bin"), clientEnd);
             Assert.Equal(0, StreamUtils.GetLong(clientEnd));
             server.Wait();
+
+            File.WriteAllBytes(outside, Bytes(10));
+            server = Task.Run(() => StreamUtils.GetFile(serverEnd));
+            StreamUtils.PutString(outside, clientEnd);
+            Assert.Equal(0, StreamUtils.GetLong(clientEnd));
+            server.Wait();
         }
 
         [Fact]
@@ -79,6 +87,14 @@ namespace Program.Tests
             StreamUtils.PutString(Path.Combine(dir, "empty.bin"), clientEnd);
             Assert.False(server.Result);
             Assert.False(File.Exists(Path.Combine(dir, "empty.bin")));
+
+            if (File.Exists(outside)) File.Delete(outside);
+            server = Task.Run(() => StreamUtils.PutFile(serverEnd));
+            StreamUtils.PutLong(10, clientEnd);
+            StreamUtils.PutString(outside, clientEnd);
+            clientEnd.Write(Bytes(10), 0, 10);
+            Assert.False(server.Result);
+            Assert.False(File.Exists(outside));
         }
 
         [Fact]
