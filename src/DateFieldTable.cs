@@ -107,8 +107,7 @@ public class DateFieldTable
     {
         public string Member = "";
         /// <summary>
-        /// Stays null if no handler sets it; the hinttext fill reads Items without checking for
-        /// null.
+        /// Stays null if no handler sets it; the hinttext fill then starts from an empty list.
         /// </summary>
         public List<Object> Items = null; // typically an array of BaseIdObject
 
@@ -311,6 +310,7 @@ public class DateFieldTable
                         FillDateButton(e2.NewValue, b);
                     }
                 }
+                ask.Dispose();
             }
         }
     }
@@ -418,6 +418,8 @@ public class DateFieldTable
 
     public bool FillMembers(string startWith)
     {
+        // False when any field failed to fill; the other fields are still filled.
+        bool res = true;
         foreach (Control cont in controls_)
         {
             CellLayoutFormat cell = cont.Tag as CellLayoutFormat;
@@ -505,7 +507,8 @@ public class DateFieldTable
                                 GetItemsMember(this, ne3);
                             // Ensure the list starts with an empty entry so the field can be left
                             // blank; an empty list gets one entry "".
-                            if (ne3.Items.Count == 0 || ne3.Items[0] != "")
+                            if (ne3.Items == null) ne3.Items = new List<object>();
+                            if (ne3.Items.Count == 0 || !Equals(ne3.Items[0], ""))
                             {
                                 ne3.Items.Insert(0, "");
                             }
@@ -597,11 +600,12 @@ public class DateFieldTable
                 }
                 catch (Exception)
                 {
+                    res = false;
                 }
             }
         }
 
-        return true;
+        return res;
     }
 
     /// <summary>
@@ -1463,6 +1467,7 @@ public class DateFieldTable
             if (te != null)
             {
                 ValueChanged(te.Text, te.Tag);
+                textboxValues_[te] = te.Text;
             }
             else
             {

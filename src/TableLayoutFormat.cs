@@ -519,7 +519,8 @@ public class CellLayoutFormat
 				rowspan_ = Convert.ToInt32(temp);
 			}
 			temp = r.GetAttribute("type");
-			if (temp != null) type_ = temp;
+			// Types are kept in lower case, as the forms compare them.
+			if (temp != null) type_ = temp.ToLower();
 
 			temp = r.GetAttribute("member");
 			if (temp != null) member_ = temp;
@@ -595,9 +596,10 @@ public class CellLayoutFormat
 			{
 				text_ = r.ReadString();
 			}
-			else
+			else if (!r.IsEmptyElement)
 			{
-				// Other types have no content, so everything up to the TD end tag is skipped.
+				// Other types have no content, so everything up to the TD end tag is skipped. An
+				// empty TD has no end tag, so nothing is skipped.
 				while (r.Read())
 				{
 					if (r.Name.ToUpper() == "TD" && r.NodeType == XmlNodeType.EndElement)

@@ -224,7 +224,7 @@ public class DateFieldTable {
                             // это нужно для того, чтобы при сохранении элемента <option value=''> .. SAVE
                             // после обновления ничего не изменилось и элемент остался пустым,
                             // а не заполнился первым значением.
-                            if (i.Items.Count == 0 || i.Items[0] != "") i.Items.Insert(0, "");
+                            if (i.Items.Count == 0 || !Equals(i.Items[0], "")) i.Items.Insert(0, "");
                             cb.DataSource = i.Items;
                             GetValueArgs arg = new GetValueArgs();
                             arg.Member = f.Member;
@@ -390,8 +390,6 @@ public class DateFieldTable {
                 while (layout.RowStyles.Count < layout.RowCount) layout.RowStyles.Add(new RowStyle());
                 layout.RowStyles[row].SizeType = SizeType.AutoSize;
                 Control toAdd = null;
-                // Type is lowered for this switch, but FillMembers and the click handlers compare
-                // the raw Type, so mixed-case types build controls that are never filled.
                 switch(cf.Type.ToLower()) {
                     case "label":
                     {
@@ -897,6 +895,7 @@ public class DateFieldTable {
                 TextBox c = sender as TextBox;
                 if (c != null) {
                     ValueChanged(c.Text, c.Tag);
+                    textboxValues_[c] = c.Text;
                 }
                 else {
                     ComboBox cb = sender as ComboBox;

@@ -412,7 +412,8 @@ namespace DORLAFEN
                     rowspan_ = Convert.ToInt32(s);
                 }
                 s = r.GetAttribute("type");
-                if (s != null) type_ = s;
+                // Types are kept in lower case, as the forms compare them.
+                if (s != null) type_ = s.ToLower();
 
                 s = r.GetAttribute("member");
                 if (s != null) member_ = s;
@@ -480,7 +481,7 @@ namespace DORLAFEN
                 {
                     text_ = r.ReadString();
                 }
-                else
+                else if (!r.IsEmptyElement)
                 {
                     while (r.Read())
                     {

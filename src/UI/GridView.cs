@@ -52,28 +52,34 @@ namespace UI
 				float textY = drawRects[i].Y + (drawRects[i].Height - textSize.Height) / 2;
 				float textX = drawRects[i].X + (drawRects[i].Width - textSize.Width) / 2;
 				g.DrawString(text, f, foreColor.Brush, new RectangleF(textX, textY, textSize.Width,textSize.Height));				
+				backPen.Dispose();
+				foreColor.Dispose();
 			
 				if (i > 0)
 				{
 					// Gray hairline separator between units, never before the first.
-					g.DrawLine(new Pen(Brushes.Gray, 0.01f), drawRects[i].X, drawRects[i].Y, drawRects[i].X, drawRects[i].Bottom);
+					using (Pen separator = new Pen(Brushes.Gray, 0.01f))
+						g.DrawLine(separator, drawRects[i].X, drawRects[i].Y, drawRects[i].X, drawRects[i].Bottom);
 				}
 				if (units[i].LeftBorder != null)
 				{
 					// Offset by half the pen width so the line stays inside the unit: a width of 2
 					// draws at X + 1.
-					g.DrawLine(new Pen(units[i].LeftBorder.Color, units[i].LeftBorder.Width), drawRects[i].X+ (units[i].LeftBorder.Width / 2), drawRects[i].Y, drawRects[i].X+ (units[i].LeftBorder.Width/2), drawRects[i].Bottom);
+					using (Pen border = new Pen(units[i].LeftBorder.Color, units[i].LeftBorder.Width))
+						g.DrawLine(border, drawRects[i].X+ (units[i].LeftBorder.Width / 2), drawRects[i].Y, drawRects[i].X+ (units[i].LeftBorder.Width/2), drawRects[i].Bottom);
 				}
 				if (units[i].RightBorder != null)
 				{
-					g.DrawLine(new Pen(units[i].RightBorder.Color, units[i].RightBorder.Width), drawRects[i].Right- (units[i].RightBorder.Width / 2), drawRects[i].Y, drawRects[i].Right - (units[i].RightBorder.Width / 2), drawRects[i].Bottom);
+					using (Pen border = new Pen(units[i].RightBorder.Color, units[i].RightBorder.Width))
+						g.DrawLine(border, drawRects[i].Right- (units[i].RightBorder.Width / 2), drawRects[i].Y, drawRects[i].Right - (units[i].RightBorder.Width / 2), drawRects[i].Bottom);
 				}
 			}
 
 			bool selected = e.State.HasFlag(DataGridViewElementStates.Selected);
 			if (selected)
 			{
-				g.DrawRectangle(new Pen(System.Drawing.SystemColors.Highlight, 3), e.CellBounds.Left+1, e.CellBounds.Top+1, e.CellBounds.Width - 3, e.CellBounds.Height - 3);
+				using (Pen highlight = new Pen(System.Drawing.SystemColors.Highlight, 3))
+					g.DrawRectangle(highlight, e.CellBounds.Left+1, e.CellBounds.Top+1, e.CellBounds.Width - 3, e.CellBounds.Height - 3);
 			}
 			// The border is painted last so it sits on top of the unit fills.
 			e.Paint(e.CellBounds, DataGridViewPaintParts.Border);

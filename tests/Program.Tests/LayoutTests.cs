@@ -7,7 +7,7 @@ namespace Program.Tests
     public class LayoutTests
     {
         const string Nested = @"<table>
-  <tr version=""1, 3""><td type=""label"" name=""title"" align=""center"">Title</td><td type=""text"" member=""a"" group=""g1"" width=""80""></td></tr>
+  <tr version=""1, 3""><td type=""label"" name=""title"" align=""center"">Title</td><td type=""text"" member=""a"" group=""g1"" width=""80"" /></tr>
   <tr><td type=""table"" name=""box""><table><tr><td type=""text"" member=""b"" name=""inner""></td></tr><tr version=""2""><td type=""text"" member=""c""></td></tr></table></td><td type=""combo"" member=""d"" items=""query:select 1"" colspan=""2""></td></tr>
   <tr><td type=""checkbox"" member=""e"" group=""g1"">Check</td><td>x</td><td>y</td></tr>
 </table>";
