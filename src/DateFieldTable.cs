@@ -310,7 +310,6 @@ public class DateFieldTable
                         FillDateButton(e2.NewValue, b);
                     }
                 }
-                ask.Dispose();
             }
         }
     }
