@@ -25,8 +25,11 @@ public class DateItemStorage
         {
             // An emptied day is dropped as a key, so ActiveAfterDate goes on to the next day that
             // holds items.
-            if (changableItems_.ContainsKey(t.StartDate.Date)) changableItems_[t.StartDate.Date].Remove(t);
-            if (changableItems_.ContainsKey(t.StartDate.Date) && changableItems_[t.StartDate.Date].Count == 0) changableItems_.Remove(t.StartDate.Date);
+            if (changableItems_.ContainsKey(t.StartDate.Date))
+            {
+                changableItems_[t.StartDate.Date].Remove(t);
+                if (changableItems_[t.StartDate.Date].Count == 0) changableItems_.Remove(t.StartDate.Date);
+            }
         }
         allItems_.Remove(t);
     }

@@ -89,7 +89,7 @@ namespace Common {
 
     // A path is kept to the working folder and the folders below it.
     static bool InFolder(string path) {
-      string folder = Path.GetFullPath(Directory.GetCurrentDirectory()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+      string folder = Directory.GetCurrentDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       return path != null && Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal);
     }
 
