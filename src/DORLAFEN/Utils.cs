@@ -217,27 +217,27 @@ namespace DORLAFEN
             if (o != null)
             {
                 if (o.GetType() == typeof(int)) 
-                { res = BitConverter.GetBytes(Convert.ToInt32(o)); tp = 11; }
+                { res = BitConverter.GetBytes(Convert.ToInt32(o)); tp = (byte)DbType.Int32; }
                 else if (o.GetType() == typeof(uint)) 
-                { res = BitConverter.GetBytes(Convert.ToUInt32(o)); tp = 19; }
+                { res = BitConverter.GetBytes(Convert.ToUInt32(o)); tp = (byte)DbType.UInt32; }
                 else if (o.GetType() == typeof(long)) 
-                { res = BitConverter.GetBytes(Convert.ToInt64(o)); tp = 12; }
+                { res = BitConverter.GetBytes(Convert.ToInt64(o)); tp = (byte)DbType.Int64; }
                 else if (o.GetType() == typeof(ulong)) 
-                { res = BitConverter.GetBytes(Convert.ToUInt64(o)); tp = 20; }
+                { res = BitConverter.GetBytes(Convert.ToUInt64(o)); tp = (byte)DbType.UInt64; }
                 else if (o.GetType() == typeof(byte[]))
-                { res = (byte[])o; tp = 13; }
+                { res = (byte[])o; tp = (byte)DbType.Object; }
 
-                else if (o.GetType() == typeof(string)) { res = Encoding.UTF8.GetBytes(o as string); tp = 16; }
+                else if (o.GetType() == typeof(string)) { res = Encoding.UTF8.GetBytes(o as string); tp = (byte)DbType.String; }
                 else if (o.GetType() == typeof(DateTime))
-                { res = BitConverter.GetBytes(((DateTime)o).Ticks); tp = 6; }
+                { res = BitConverter.GetBytes(((DateTime)o).Ticks); tp = (byte)DbType.DateTime; }
                 else if (o.GetType() == typeof(DTime))
-                { res = BitConverter.GetBytes((o as DTime).Value.Ticks); tp = 6; }
+                { res = BitConverter.GetBytes((o as DTime).Value.Ticks); tp = (byte)DbType.DateTime; }
                 else if (o.GetType() == typeof(float)) 
-                { res = BitConverter.GetBytes((float)o); tp = 15; }
+                { res = BitConverter.GetBytes((float)o); tp = (byte)DbType.Single; }
                 else if (o.GetType() == typeof(double)) 
-                { res = BitConverter.GetBytes((double)o); tp = 8; }
+                { res = BitConverter.GetBytes((double)o); tp = (byte)DbType.Double; }
                 else if (o.GetType() == typeof(bool)) 
-                { res = BitConverter.GetBytes((bool)o); tp = 3; }
+                { res = BitConverter.GetBytes((bool)o); tp = (byte)DbType.Boolean; }
                 else
                 {
                     throw new Exception("Unknown type of data");
@@ -308,17 +308,15 @@ namespace DORLAFEN
         {
             //encode password by sha256
             SHA256 sha256 = new SHA256Managed();
-            byte[] buff_from_psw = sha256.ComputeHash(Encoding.Unicode.GetBytes(v));
-            v = Encoding.Unicode.GetString(buff_from_psw);
-            return v;
+            byte[] hash = sha256.ComputeHash(Encoding.Unicode.GetBytes(v));
+            return Encoding.Unicode.GetString(hash);
         }
 
         public static string PasswordEncode(string psw)
         {
             SHA256 sha256 = new SHA256Managed();
-            byte[] p_from_padl = sha256.ComputeHash(Encoding.UTF8.GetBytes(psw));
-            string pfromp = Convert.ToBase64String(p_from_padl);
-            return pfromp;
+            byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(psw));
+            return Convert.ToBase64String(hash);
         }
 
         public static byte[] GZipDecompress(byte[] input)
