@@ -146,9 +146,9 @@ public class PopMail
             if (p1 > 0)
             {
                 string header = text.Substring(0, p1 + PopMail.CRLF.Length);
-                // p1 + 2 keeps the second CRLF in the body, but Trim drops it. Boundary dashes at
-                // both ends are also stripped.
-                string body = text.Substring(p1 + 2).Trim().Trim(new[] { '-' });
+                // Skipping one CRLF keeps the second in the body, but Trim drops it. Boundary
+                // dashes at both ends are also stripped.
+                string body = text.Substring(p1 + PopMail.CRLF.Length).Trim().Trim(new[] { '-' });
                 MessageId = FindHeader("Message-ID", header, 0).Trim(new char[] { '>', '<' });
                 Subject = FindHeader("Subject", header, 0).Trim();
                 From = FindHeader("From", header, 0);
@@ -288,7 +288,7 @@ public class PopMail
         /// Tries four spellings of prefix: as given, without CRLF, without the space after
         /// "attachment;", and both. This lets folded and unfolded Content-Disposition lines match.
         /// </summary>
-        private string parseValue(string responseBody, string prefix, string posix, bool include1)
+        private string parseValue(string responseBody, string prefix, string postfix, bool includePrefix)
         {
             string ret;
             string prefixPropper = prefix;
@@ -311,7 +311,7 @@ public class PopMail
             if (start >= 0)
             {
                 prefix = prefixPropper;
-                if (include1)
+                if (includePrefix)
                 {
                     ret = responseBody.Substring(start);
 
@@ -320,9 +320,9 @@ public class PopMail
                 {
                     ret = responseBody.Substring(start + prefix.Length);
                 }
-                // The value is cut at the first posix after the start. If posix is missing,
+                // The value is cut at the first postfix after the start. If postfix is missing,
                 // IndexOf gives -1 and Substring throws.
-                if (!posix.Equals("")) ret = ret.Substring(0, ret.IndexOf(posix));
+                if (!postfix.Equals("")) ret = ret.Substring(0, ret.IndexOf(postfix));
                 return ret.Trim();
             }
             else throw new Exception("Value '" + prefix + "' not found");
