@@ -538,16 +538,15 @@ public class DateFieldTable
                         }
                         else if (cell.Type == "combo")
                         {
-                            GetValueArgs ne2 = new GetValueArgs();
-                            ne2.Member = cell.Member;
-                            string itemstr = "";
+                            GetValueArgs ne = new GetValueArgs();
+                            ne.Member = cell.Member;
                             if (GetValueMember != null)
-                                GetValueMember(this, ne2);
+                                GetValueMember(this, ne);
                             ComboBox t = cont as ComboBox;
-                            uint v = ne2.Value == null ? 0 : Convert.ToUInt32(ne2.Value);
+                            uint v = ne.Value == null ? 0 : Convert.ToUInt32(ne.Value);
                             // Id 0 selects the empty entry added at the top of query-loaded combo
                             // lists.
-                            int index = (DictItem.IndexOf(v, t));
+                            int index = DictItem.IndexOf(v, t);
                             t.SelectedIndex = index;
                         }
                         else if (cell.Type == "radio")

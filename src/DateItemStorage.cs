@@ -131,24 +131,19 @@ public class DateItemTypedStorage : Dictionary<System.Type, DateItemStorage>
 {
     public List<IDateItem> ActiveOnDate(System.DateTime date, System.Type itemType)
     {
-        // The throwaway storage is overwritten on a hit and unused on a miss. A missing or null
-        // type gives an empty list.
-        DateItemStorage storage = new DateItemStorage();
+        // A missing or null type gives an empty list.
         if (itemType != null && ContainsKey(itemType))
         {
-            storage = this[itemType];
-            return storage.ActiveOnDate(date);
+            return this[itemType].ActiveOnDate(date);
         }
         else return new List<IDateItem>();
     }
 
     public List<IDateItem> ActiveAfterDate(System.DateTime date, System.Type itemType)
     {
-        DateItemStorage storage = new DateItemStorage();
         if (itemType != null && ContainsKey(itemType))
         {
-            storage = this[itemType];
-            return storage.ActiveAfterDate(date);
+            return this[itemType].ActiveAfterDate(date);
         }
         else return new List<IDateItem>();
     }

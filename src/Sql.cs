@@ -233,7 +233,7 @@ public class Sql
 			return true;
 
         }
-            catch (Exception e)
+            catch (Exception)
         {
         }
         return false;

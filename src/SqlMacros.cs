@@ -37,17 +37,17 @@ public class SqlMacros
         string ret = "";
         if (value != null)
         {
-            if ((value.GetType() == typeof(string)))
+            if (value.GetType() == typeof(string))
             {
                 ret = String.Format("{0}", value);
             }
-            else if ((value.GetType() == typeof(DTime)))
+            else if (value.GetType() == typeof(DTime))
             {
                 ret = String.Format("{0}", DTime.Toyyyy_MM_ddHHmmSS(value as DTime, "-"));
             }
-            else if ((value.GetType() == typeof(DateTime)))
+            else if (value.GetType() == typeof(DateTime))
             {
-                ret = String.Format("{0}", DTime.Toyyyy_MM_ddHHmmSS(new DTime(((DateTime)value)), "-"));
+                ret = String.Format("{0}", DTime.Toyyyy_MM_ddHHmmSS(new DTime((DateTime)value), "-"));
             }
             else
             {
@@ -60,26 +60,26 @@ public class SqlMacros
     public static string SqlValue(object value)
     {
         string ret = "";
-        if ((value == null))
+        if (value == null)
         {
             ret = "null";
         }
         else
         {
-            if ((value.GetType() == typeof(string)))
+            if (value.GetType() == typeof(string))
             {
                 string val = String.Format("{0}", value);
                 val = val.Replace("\\", "\\\\");
                 val = val.Replace("'", "''");
                 ret = "'" + val + "'";
             }
-            else if ((value.GetType() == typeof(DTime)))
+            else if (value.GetType() == typeof(DTime))
             {
                 ret = String.Format("'{0}'", DTime.Toyyyy_MM_ddHHmmSS(value as DTime, "-"));
             }
-            else if ((value.GetType() == typeof(DateTime)))
+            else if (value.GetType() == typeof(DateTime))
             {
-                ret = String.Format("'{0}'", DTime.Toyyyy_MM_ddHHmmSS(new DTime(((DateTime)value)), "-"));
+                ret = String.Format("'{0}'", DTime.Toyyyy_MM_ddHHmmSS(new DTime((DateTime)value), "-"));
             }
             else
             {
@@ -92,7 +92,7 @@ public class SqlMacros
     public static string SqlValue(object value, string name, DataModel.TableFormat format)
     {
         string ret = "";
-        if ((value == null))
+        if (value == null)
         {
             ret = "null";
         }
@@ -118,7 +118,7 @@ public class SqlMacros
             }
             else
             {
-                if ((value.GetType() == typeof(string)))
+                if (value.GetType() == typeof(string))
                 {
                     ret = SqlValue(value);
                 }
@@ -134,7 +134,7 @@ public class SqlMacros
     public static string UpdateFieldsQuery(string table, Dictionary<string, object> values, uint id, string include)
     {
         string query = "";
-        List<string> set = new System.Collections.Generic.List<string>(
+        List<string> set = new List<string>(
             include.Split(new char[] { ';', ',', ' ' }));
         List<string> list = new List<string>();
         foreach (string name in values.Keys)

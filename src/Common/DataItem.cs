@@ -209,22 +209,18 @@ namespace Common
         }
         public DataItem FirstActiveOnDate(DateTime date, Type itemType)
         {
-            var s = new DataItemStorage();
             if ((itemType != null) && ContainsKey(itemType))
             {
-                s = this[itemType];
-                return s.FirstActiveOnDate(date);
+                return this[itemType].FirstActiveOnDate(date);
             }
             return null;
         }
 
         public List<DataItem> ActiveOnDate(DateTime date, Type itemType)
         {
-            var s = new DataItemStorage();
             if ((itemType != null) && ContainsKey(itemType))
             {
-                s = this[itemType];
-                return s.ActiveOnDate(date);
+                return this[itemType].ActiveOnDate(date);
             }
             // Returns null rather than an empty list when the type is null or unknown, unlike
             // GetItems.

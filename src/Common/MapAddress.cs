@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Common;
 
 namespace Common
 {
@@ -60,12 +59,12 @@ namespace Common
         if (pos > 0) rez = rez.Substring(pos);
         if (rez.Length == 0) return new double[0];
         JSonItem item = JSonItem.Parse(rez);
-        JSonItem il = item.Get("viewport.center.lat");
-        JSonItem il2 = item.Get("viewport.center.lng");
-        if (il != null && il2 != null) {
+        JSonItem lat = item.Get("viewport.center.lat");
+        JSonItem lng = item.Get("viewport.center.lng");
+        if (lat != null && lng != null) {
           res = new double[2];
-          res[0] = Convert.ToDouble(il.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
-          res[1] = Convert.ToDouble(il2.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+          res[0] = Convert.ToDouble(lat.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+          res[1] = Convert.ToDouble(lng.Value.Trim(), System.Globalization.CultureInfo.InvariantCulture);
           if (Distances != null) {
             Distances.SavePosition(a, res);
           }
@@ -119,7 +118,7 @@ namespace Common
     public static string GetGoogleJSon(string a1, string a2) {
       string url = string.Format("http://maps.google.com/maps?f=d&source=s_d&saddr={0}&daddr={1}&hl=en&output=json", Uri.EscapeDataString(a1), Uri.EscapeDataString(a2));
       string resp = "";
-      string res = HTTPUtils.GetRequest(url, ref resp);
+      HTTPUtils.GetRequest(url, ref resp);
       return resp;
     }
     public static void OpenGoogle(MapAddress a1, MapAddress a2) {

@@ -25,12 +25,12 @@ namespace DORLAFEN
 
 		public virtual void CloneFrom(T t)
 		{
-			Record.copy((Record)t, (Record) this, null, true); // do deep copy
+			Record.copy(t, this, null, true); // do deep copy
 		}
 		public virtual T Clone()
 		{
 			var t = new T();
-			Record.copy(this,  (Record) t, null, true); // do deep copy
+			Record.copy(this, t, null, true); // do deep copy
 			return t;
 		}
 

@@ -228,13 +228,9 @@ namespace UI
                 long val = Convert.ToInt64(cmd.ExecuteScalar());
                 if (val > 0)
                 {
-                    bool f = true;
-                    if (f)
-                    {
-                        t.Commit();
-                        id = val;
-                        return true;
-                    }
+                    t.Commit();
+                    id = val;
+                    return true;
                 }
             }
             catch (Exception exc)
