@@ -237,10 +237,10 @@ namespace DORLAFEN
             error = "";
             try
             {
-                long id_ = Convert.ToInt64(cmd.ExecuteScalar());
-                if (id_ > 0)
+                long lastid = Convert.ToInt64(cmd.ExecuteScalar());
+                if (lastid > 0)
                 {
-                    id = id_;
+                    id = lastid;
                     return true;
                 }
             }

@@ -606,8 +606,8 @@ public class DateFieldTable {
                     {
                         Button b = new Button();
                         b.Dock=DockStyle.Fill;
-                        // This Tag is overwritten with cf at line 593, which DateButton_Click
-                        // relies on.
+                        // This Tag is overwritten with cf below, which DateButton_Click relies
+                        // on.
                         b.Tag = cf.Member;
                         toAdd = b;
                         if (cf.Autosize.Length > 0) {

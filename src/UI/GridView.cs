@@ -45,15 +45,15 @@ namespace UI
 
 				string text = units[i].Text;
 				Pen backPen = new Pen(units[i].BackColor);
-				Pen foreColor = new Pen(units[i].ForeColor);
+				Pen forePen = new Pen(units[i].ForeColor);
 				g.FillRectangle(backPen.Brush, drawRects[i]);
 			
 				SizeF textSize = g.MeasureString(text, f);
 				float textY = drawRects[i].Y + (drawRects[i].Height - textSize.Height) / 2;
 				float textX = drawRects[i].X + (drawRects[i].Width - textSize.Width) / 2;
-				g.DrawString(text, f, foreColor.Brush, new RectangleF(textX, textY, textSize.Width,textSize.Height));				
+				g.DrawString(text, f, forePen.Brush, new RectangleF(textX, textY, textSize.Width,textSize.Height));				
 				backPen.Dispose();
-				foreColor.Dispose();
+				forePen.Dispose();
 			
 				if (i > 0)
 				{
